@@ -37,7 +37,7 @@ namespace ElvoNo
             if (string.IsNullOrWhiteSpace(id) || !Regex.IsMatch(id, "^[0-9]+$")) return null;
             try {
                 var request = (HttpWebRequest)WebRequest.Create(
-                    "https://itunes.apple.com/lookup?id=" + Uri.EscapeDataString(id));
+                    (Environment.GetEnvironmentVariable("ITUNES_LOOKUP_URL") ?? "https://itunes.apple.com/lookup") + "?id=" + Uri.EscapeDataString(id));
                 request.Method = "GET";
                 request.Accept = "application/json";
                 request.UserAgent = "PririNia/3.0.0";

@@ -13,7 +13,7 @@ namespace ElvoNo
    if(input==null){throw new ArgumentNullException("input");}
    // The query is escaped as a whole, so characters such as "&" inside a URL cannot split the
    // request parameters.
-   return BaseUrl+"/resolve?q="+Uri.EscapeDataString(input.Query)+"&type=album";
+   return (Environment.GetEnvironmentVariable("MUSICLINK_API_URL")??BaseUrl)+"/resolve?q="+Uri.EscapeDataString(input.Query)+"&type=album";
   }
   public AlbumResult Lookup(AlbumLookupInput input,string apiKey)
   {

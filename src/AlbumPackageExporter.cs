@@ -133,7 +133,7 @@ namespace ElvoNo
         /// Quotes a field only when it holds a comma, quote or line break, and doubles any embedded
         /// quotes. For example, a"b becomes "a""b". Null is written as an empty field.
         /// </summary>
-        static string Csv(string value) { value = value ?? string.Empty; return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\""; }
+        internal static string Csv(string value) { value = value ?? string.Empty; return value.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0 ? value : "\"" + value.Replace("\"", "\"\"") + "\""; }
         /// <summary>
         /// Materialises the sequence once so each exporter can enumerate it repeatedly. An empty or
         /// null input, or any album without links, rejects the whole batch.

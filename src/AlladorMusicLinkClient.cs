@@ -13,7 +13,7 @@ namespace ElvoNo
         /// header is left null.
         /// </summary>
         public int? RetryAfterSeconds { get; private set; }
-        public MusicLinkApiException(string message, int? statusCode, int? retryAfterSeconds, Exception inner) : base(message, inner) { StatusCode = statusCode; RetryAfterSeconds = retryAfterSeconds; }
+        public MusicLinkApiException(string message, int? statusCode, int? retryAfterSeconds, Exception inner = null) : base(message, inner) { StatusCode = statusCode; RetryAfterSeconds = retryAfterSeconds; }
     }
 
     public sealed class MusicLinkClient
@@ -29,7 +29,7 @@ namespace ElvoNo
             TrackLookupInput input; string error;
             // Only Spotify track links are accepted here; search text is rejected even if it
             // parses.
-            if (!TrackLookupInput.TryParse(spotifyId, out input, out error) || input.Kind != TrackLookupInputKind.SpotifyUrl)
+            if (!TrackLookupInput.TryParse(spotifyId, out input, out error) || input.Kind != TrackInputKind.Spotify)
                 throw new ArgumentException(error ?? "Invalid Spotify track ID.", "spotifyId");
             return Lookup(input, apiKey);
         }
@@ -48,8 +48,8 @@ namespace ElvoNo
             if (input == null) throw new ArgumentNullException("input");
             // Spotify ids are expanded to a full track URL; other input is sent as the raw query
             // text.
-            string query = input.Kind == TrackLookupInputKind.SpotifyUrl ? "https://open.spotify.com/track/" + input.SpotifyId : input.Query;
-            return "https://api.musiclink.one/v2/resolve?q=" + Uri.EscapeDataString(query) + "&type=track";
+            string query = input.Kind == TrackInputKind.Spotify ? "https://open.spotify.com/track/" + input.SpotifyId : input.Query;
+            return (Environment.GetEnvironmentVariable("MUSICLINK_API_URL") ?? BaseUrl) + "/resolve?q=" + Uri.EscapeDataString(query) + "&type=track";
         }
         /// <summary>
         /// Validates the key with a real lookup, so it uses one request and can fail with any

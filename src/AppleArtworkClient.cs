@@ -23,7 +23,7 @@ namespace ElvoNo
    string trackId=ExtractTrackId(appleUrl);if(String.IsNullOrWhiteSpace(trackId))return null;
    try
    {
-    HttpWebRequest request=(HttpWebRequest)WebRequest.Create("https://itunes.apple.com/lookup?id="+Uri.EscapeDataString(trackId)+"&entity=song&limit=1");
+    HttpWebRequest request=(HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("ITUNES_LOOKUP_URL")??"https://itunes.apple.com/lookup")+"?id="+Uri.EscapeDataString(trackId)+"&entity=song&limit=1");
     request.Method="GET";request.Accept="application/json";request.UserAgent="PririNia/3.0.0";
     request.Timeout=15000;request.ReadWriteTimeout=15000;request.AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate;
     using(HttpWebResponse response=(HttpWebResponse)request.GetResponse())

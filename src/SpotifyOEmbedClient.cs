@@ -21,7 +21,7 @@ namespace ElvoNo
             if (!track.Links.TryGetValue("spotify", out spotifyUrl) || string.IsNullOrWhiteSpace(spotifyUrl)) return null;
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create("https://open.spotify.com/oembed?url=" + Uri.EscapeDataString(spotifyUrl));
+                var request = (HttpWebRequest)WebRequest.Create((Environment.GetEnvironmentVariable("SPOTIFY_OEMBED_URL") ?? "https://open.spotify.com/oembed") + "?url=" + Uri.EscapeDataString(spotifyUrl));
                 request.Method = "GET"; request.Accept = "application/json"; request.UserAgent = "PririNia/3.0.0";
                 request.Timeout = 15000; request.ReadWriteTimeout = 15000;
                 using (var response = (HttpWebResponse)request.GetResponse())
