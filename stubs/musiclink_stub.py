@@ -19,6 +19,7 @@ import re
 import struct
 import sys
 import threading
+import time
 import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
@@ -172,6 +173,13 @@ class Handler(BaseHTTPRequestHandler):
         sys.stderr.write("stub: " + (format % args) + "\n")
 
 
+def exit_with_parent():
+    parent = os.getppid()
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
 def main():
     if len(sys.argv) < 3:
         sys.exit("usage: musiclink_stub.py PORT API_KEY [QUOTA]")
@@ -180,6 +188,7 @@ def main():
     server.quota = int(sys.argv[3]) if len(sys.argv) > 3 else None
     server.requests = 0
     server.lock = threading.Lock()
+    threading.Thread(target=exit_with_parent, daemon=True).start()
     print("http://127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()
 
