@@ -1,8 +1,6 @@
 using System.Linq;
 using Xunit;
 
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace ElvoNo.Tests
 {
     public class LinkChangeSetTests
