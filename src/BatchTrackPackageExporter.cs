@@ -25,14 +25,11 @@ namespace ElvoNo
         public static string BuildJson(IEnumerable<TrackExportEntry> entries)
         {
             var validated = ValidateBatch(entries);
-            var tracks = validated.Select(entry => new Dictionary<string, object> {
-                { "input", entry.Input ?? string.Empty },
-                { "spotify_track_id", entry.SpotifyId ?? string.Empty },
-                { "title", entry.Track.Title ?? string.Empty },
-                { "artist", entry.Track.Artist ?? string.Empty },
-                { "isrc", entry.Track.Isrc },
-                { "cover_url", entry.Track.CoverUrl },
-                { "links", new Dictionary<string, string>(entry.Track.Links, StringComparer.OrdinalIgnoreCase) }
+            var tracks = validated.Select(entry =>
+            {
+                var track = TrackPackageExporter.TrackObject(entry.Track, entry.SpotifyId);
+                track["input"] = entry.Input ?? string.Empty;
+                return track;
             }).ToArray();
             var package = new Dictionary<string, object> {
                 { "format", "allador-link-package" },

@@ -23,20 +23,7 @@
 	        {
 	            if (track == null) throw new ArgumentNullException("track");
 
-	            var trackObject = new Dictionary<string, object>();
-	            trackObject["spotify_track_id"] = spotifyTrackId ?? string.Empty;
-	            trackObject["title"] = track.Title ?? string.Empty;
-	            trackObject["artist"] = track.Artist ?? string.Empty;
-	            // ISRC and cover URL stay null when absent and serialize as JSON null, unlike the
-	            // text package, which prints them empty.
-	            trackObject["isrc"] = track.Isrc;
-	            trackObject["cover_url"] = track.CoverUrl;
-	            // Copies the links into a new case-insensitive dictionary, so keys that differ
-	            // only in case throw ArgumentException here instead of producing duplicate JSON
-	            // keys.
-	            trackObject["links"] = new Dictionary<string, string>(
-	                (track.Links ?? new Dictionary<string, string>()),
-	                StringComparer.OrdinalIgnoreCase);
+	            var trackObject = TrackObject(track, spotifyTrackId);
 
 	            var root = new Dictionary<string, object>();
 	            root["format"] = "allador-link-package";
@@ -51,6 +38,28 @@
 	            // larger output throws rather than truncating.
 	            serializer.MaxJsonLength = 4 * 1024 * 1024;
 	            return serializer.Serialize(root);
+	        }
+
+	        /// <summary>
+	        /// The fields of one track in a JSON package, shared with the batch export.
+	        /// </summary>
+	        internal static Dictionary<string, object> TrackObject(TrackResult track, string spotifyTrackId)
+	        {
+	            var trackObject = new Dictionary<string, object>();
+	            trackObject["spotify_track_id"] = spotifyTrackId ?? string.Empty;
+	            trackObject["title"] = track.Title ?? string.Empty;
+	            trackObject["artist"] = track.Artist ?? string.Empty;
+	            // ISRC and cover URL stay null when absent and serialize as JSON null, unlike the
+	            // text package, which prints them empty.
+	            trackObject["isrc"] = track.Isrc;
+	            trackObject["cover_url"] = track.CoverUrl;
+	            // Copies the links into a new case-insensitive dictionary, so keys that differ
+	            // only in case throw ArgumentException here instead of producing duplicate JSON
+	            // keys.
+	            trackObject["links"] = new Dictionary<string, string>(
+	                (track.Links ?? new Dictionary<string, string>()),
+	                StringComparer.OrdinalIgnoreCase);
+	            return trackObject;
 	        }
 
 	        /// <summary>
