@@ -90,9 +90,11 @@ namespace ElvoNo
             };
             Controls.AddRange(new Control[] { title, tabs, _save, _status });
             AcceptButton = _save;
-            // This button is never added to Controls. It exists so that Esc closes the dialog with
-            // DialogResult.Cancel, and nothing is saved.
-            CancelButton = new Button { DialogResult = DialogResult.Cancel };
+            // This button has no size and no tab stop. It exists so that Esc closes the dialog with
+            // DialogResult.Cancel, and nothing is saved; it must be on the form to find the form.
+            var cancel = new Button { DialogResult = DialogResult.Cancel, Size = Size.Empty, TabStop = false };
+            Controls.Add(cancel);
+            CancelButton = cancel;
         }
 
         private void BuildApiTab(TabPage tab, string currentKey)

@@ -232,7 +232,7 @@ namespace ElvoNo
         {
             return new List<ThemePreset>
             {
-                new ThemePreset { Id = StandardId, Name = "Allador Standard", IsBuiltIn = true, Palette = ThemePalette.Defaults() },
+                new ThemePreset { Id = StandardId, Name = "Allador Standard", IsBuiltIn = true, Palette = ThemePalette.FromValues(ThemePalette.Defaults().ToValues()) },
                 BuiltIn("builtin-dark", "Dark", new[] { "#101416", "#171D20", "#1B2225", "#263034", "#F3F7F7", "#B8C2C3", "#45BEB4", "#000000", "#FF8E8E" }),
                 BuiltIn("builtin-light", "Light", new[] { "#F3F6F6", "#E4ECEC", "#FFFFFF", "#D9E4E4", "#182021", "#4D5E60", "#006C67", "#FFFFFF", "#A40000" }),
                 BuiltIn("builtin-high-contrast", "High Contrast", new[] { "#000000", "#000000", "#080808", "#161616", "#FFFFFF", "#D0D0D0", "#00FFFF", "#000000", "#FF8EB6" })

@@ -49,6 +49,16 @@ namespace ElvoNo.Tests
             }
             Assert.Null(storage.LoadApiKey());
             Assert.DoesNotContain("my-key", File.ReadAllText(storage.ConfigPath));
+
+            string config = File.ReadAllText(storage.ConfigPath);
+            using (var form = Open(storage, null))
+            {
+                Ui.Field<TextBox>(form, "_key").Text = "escaped-key";
+                Ui.Field<CheckBox>(form, "_remember").Checked = true;
+                Assert.True((bool)typeof(Form).GetMethod("ProcessDialogKey", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(form, new object[] { Keys.Escape }));
+                Assert.Equal(DialogResult.Cancel, form.DialogResult);
+            }
+            Assert.Equal(config, File.ReadAllText(storage.ConfigPath));
             Assert.Equal(6500, MusicLinkPacing.MinimumIntervalMilliseconds("enterprise"));
             Assert.Equal(330, MusicLinkPacing.MinimumIntervalMilliseconds("PRO"));
         }
@@ -105,6 +115,8 @@ namespace ElvoNo.Tests
             var store = new ThemePresetStore(Path.Combine(dir, "theme-presets.json"));
             store.Load(null);
             int builtIns = store.All().Count;
+            List<string> standardCorrections;
+            Assert.True(store.Find(ThemePresetStore.StandardId).Palette.EnsureAccessible(out standardCorrections));
             var mine = store.Create("Mine", ThemePalette.Defaults());
             Assert.Equal(mine.Id, store.ActivePresetId);
             var red = ThemePalette.Defaults(); red.Set("error", Color.Red);
