@@ -50,7 +50,8 @@ namespace ElvoNo
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream, Encoding.UTF8))
                     return ParseArtwork(reader.ReadToEnd(), id);
-            } catch (WebException) {
+            } catch (WebException ex) {
+                ex.Response?.Close();
                 return null;
             } catch (IOException) {
                 return null;

@@ -197,7 +197,7 @@ namespace ElvoNo
             _current = album;
             _save.Enabled = album != null && !_busy;
             _results.SuspendLayout();
-            _results.Controls.Clear();
+            Theme.ClearControls(_results);
             if (album != null)
             {
                 int w = CardWidth();

@@ -40,7 +40,7 @@ namespace ElvoNo
      // 404 gets its own "not found" message. Other statuses and a numeric Retry-After are passed
      // to MapStatus.
      string message=response.StatusCode==HttpStatusCode.NotFound ? L.T("Album nicht gefunden.","Album not found.") : MusicLinkClient.MapStatus((int)response.StatusCode,retryAfter);
-     throw new MusicLinkApiException(message,(int)response.StatusCode,retryAfter,exception);
+     using(response){throw new MusicLinkApiException(message,(int)response.StatusCode,retryAfter,exception);}
     }
     // Failures without an HTTP response, such as DNS errors or timeouts, have no status code.
     throw new MusicLinkApiException(L.T("Album-Abfrage bei MusicLink fehlgeschlagen.","MusicLink album lookup failed."),null,null,exception);

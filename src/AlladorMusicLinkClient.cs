@@ -72,7 +72,7 @@ namespace ElvoNo
                     // HTTP errors arrive as WebException with a response; the status code is taken
                     // from that response.
                     var code = (int)response.StatusCode; int retryValue; int? retry = int.TryParse(response.Headers["Retry-After"], out retryValue) ? retryValue : (int?)null;
-                    throw new MusicLinkApiException(MapStatus(code, retry), code, retry, ex);
+                    using (response) throw new MusicLinkApiException(MapStatus(code, retry), code, retry, ex);
                 }
                 // Without a response, the message depends on the kind of network failure; Timeout
                 // covers both Timeout and ReadWriteTimeout.

@@ -35,6 +35,7 @@ namespace ElvoNo
    }
    catch(Exception exception)
    {
+    (exception as WebException)?.Response?.Close();
     if(exception is WebException || exception is IOException || exception is InvalidOperationException || exception is ArgumentException)return null;
     throw;
    }

@@ -211,6 +211,7 @@ namespace ElvoNo
    }
    catch(Exception exception)
    {
+    (exception as WebException)?.Response?.Close();
     if(exception is WebException || exception is IOException || exception is ArgumentException || exception is OutOfMemoryException || exception is InvalidOperationException)
     {
      return new CoverImageSize();

@@ -311,7 +311,7 @@ namespace ElvoNo
             _input.Text = album ? _albumInput : _trackInput;
             // The panel is cleared first so an album view never shows the previous track result,
             // and the other way round.
-            _results.Controls.Clear();
+            Theme.ClearControls(_results);
             UpdateModeUi();
             if (album && _currentAlbum != null) ShowAlbumResult(_currentAlbum);
             if (!album && _currentResult != null) ShowResult(_currentResult);
@@ -381,7 +381,7 @@ namespace ElvoNo
                 // The history form can remove cache entries. If the visible
                 // result came from a removed entry, clear it so the UI does not
                 // keep a row that has no corresponding cache object left.
-                if (_currentAlbum != null && !_albumCache.Values.Contains(_currentAlbum)) { _currentAlbum = null; _results.Controls.Clear(); }
+                if (_currentAlbum != null && !_albumCache.Values.Contains(_currentAlbum)) { _currentAlbum = null; Theme.ClearControls(_results); }
                 return;
             }
             if (history.SelectedAction == HistoryAction.RefreshCheckedFromApi) { RefreshCheckedAlbums(history.SelectedCacheKeys); return; }
@@ -804,7 +804,7 @@ namespace ElvoNo
             // theme rebuilds refer to the panel on display.
             _currentResult = result;
             _results.SuspendLayout();
-            _results.Controls.Clear();
+            Theme.ClearControls(_results);
             var header = new Panel { Width = GetResultCardWidth(), Height = 190, BackColor = Theme.Background, Margin = new Padding(0, 0, 0, 10) };
             var cover = new PictureBox { Location = new Point(0, 3), Size = new Size(140, 140), BackColor = Theme.Panel, SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle };
             header.Controls.Add(cover);
@@ -840,7 +840,7 @@ namespace ElvoNo
         private void ShowAlbumResult(AlbumResult album)
         {
             _currentAlbum = album;
-            _results.SuspendLayout(); _results.Controls.Clear();
+            _results.SuspendLayout(); Theme.ClearControls(_results);
             var header = new Panel { Width = GetResultCardWidth(), Height = 190, BackColor = ModeBackground(), Margin = new Padding(0, 0, 0, 10) };
             var cover = new PictureBox { Location = new Point(0, 3), Size = new Size(140, 140), BackColor = Theme.Panel, SizeMode = PictureBoxSizeMode.Zoom, BorderStyle = BorderStyle.FixedSingle };
             header.Controls.Add(cover);
@@ -903,7 +903,7 @@ namespace ElvoNo
                 var image = await Task.Factory.StartNew(() => DownloadImage(url));
                 // The download can finish after the panel was rebuilt; the image is then disposed
                 // instead of being given to a dead control.
-                if (target.IsDisposed) image.Dispose(); else target.Image = image;
+                if (target.IsDisposed) image.Dispose(); else { target.Image = image; target.Disposed += delegate { image.Dispose(); }; }
             }
             catch { }
         }
@@ -1310,7 +1310,7 @@ namespace ElvoNo
             var result = _currentResult; var album = _currentAlbum;
             // Layout stays suspended until the results are re-added, so the new controls are laid
             // out only once.
-            SuspendLayout(); Controls.Clear(); BuildUi(false);
+            SuspendLayout(); Theme.ClearControls(this); BuildUi(false);
             _input.Text = input;
             if (_albumMode && album != null) ShowAlbumResult(album);
             if (!_albumMode && result != null) ShowResult(result);

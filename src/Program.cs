@@ -303,9 +303,7 @@ namespace ElvoNo
                 {
                     stopForm.Show();
                     Application.DoEvents();
-                    // Return code 45 here is the same as the album layout failure above, so this
-                    // code alone does not tell the two apart.
-                    if (!stopForm.RunRateLimitStopSelfTest() || stoppedRequests != 1) return 45;
+                    if (!stopForm.RunRateLimitStopSelfTest() || stoppedRequests != 1) return 47;
                     if (preview) SavePreview(stopForm, Path.Combine(directory, "bulk-refresh-rate-limit.png"));
                     stopForm.Close();
                 }

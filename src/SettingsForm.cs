@@ -183,6 +183,9 @@ namespace ElvoNo
             _presetExport = Theme.SecondaryButton(L.T("PRESET EXPORTIEREN", "EXPORT PRESET"), 165); _presetExport.Location = new Point(199, 151);
             _presetExport.Click += delegate { ExportPreset(); };
             _presetInfo = new Label { ForeColor = Theme.Muted, Location = new Point(24, 205), Size = new Size(615, 45) };
+            // Every new text starts in the normal color; ShowPresetError sets the error color after
+            // its text.
+            _presetInfo.TextChanged += delegate { _presetInfo.ForeColor = Theme.Muted; };
             _presetPreview = new Panel { Location = new Point(24, 265), Size = new Size(615, 145), BackColor = Theme.Panel, BorderStyle = BorderStyle.FixedSingle };
             var note = new Label { Text = L.T("Eingebaute Presets sind geschützt. Eigene Presets können aktualisiert, umbenannt, gelöscht und als portable JSON-Datei ausgetauscht werden.", "Built-in presets are protected. Custom presets can be updated, renamed, deleted, and exchanged as portable JSON files."), ForeColor = Theme.Muted, Location = new Point(24, 425), Size = new Size(630, 42) };
             tab.Controls.AddRange(new Control[] { _presetCombo, load, saveNew, _presetUpdate, _presetRename, _presetDelete, import, _presetExport, _presetInfo, _presetPreview, note });
@@ -234,7 +237,7 @@ namespace ElvoNo
         {
             if (_presetPreview == null) return;
             _presetPreview.SuspendLayout();
-            _presetPreview.Controls.Clear();
+            Theme.ClearControls(_presetPreview);
             // The preview always shows the palette being edited, not the one in the selected combo
             // entry.
             _presetPreview.BackColor = SelectedTheme.Background;
@@ -351,8 +354,7 @@ namespace ElvoNo
 
         private void ShowPresetError(string message)
         {
-            // Once an error has been shown, the info label keeps the error color. Later messages
-            // are drawn in that color too.
+            // Only this message is drawn in the error color; the next text resets it.
             if (_presetInfo != null) { _presetInfo.Text = message; _presetInfo.ForeColor = SelectedTheme.Error; }
             MessageBox.Show(this, message, L.T("Theme-Preset", "Theme preset"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
@@ -421,7 +423,7 @@ namespace ElvoNo
         private void BuildPreview()
         {
             _themePreview.SuspendLayout();
-            _themePreview.Controls.Clear();
+            Theme.ClearControls(_themePreview);
             _themePreview.BackColor = SelectedTheme.Background;
             var header = new Panel { Dock = DockStyle.Top, Height = 66, BackColor = SelectedTheme.Header };
             header.Controls.Add(new Label { Text = "Universal Track Link Finder", ForeColor = SelectedTheme.Accent, Font = new Font("Segoe UI Semibold", 12), AutoSize = true, Location = new Point(14, 12) });

@@ -28,7 +28,8 @@ namespace ElvoNo
                 using (var stream = response.GetResponseStream())
                 using (var reader = new StreamReader(stream, Encoding.UTF8)) return ParseCoverUrl(reader.ReadToEnd());
             }
-            catch (WebException) { return null; }
+            catch (WebException ex) { ex.Response?.Close(); return null; }
+            catch (IOException) { return null; }
             catch (InvalidOperationException) { return null; }
             catch (ArgumentException) { return null; }
         }

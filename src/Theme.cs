@@ -26,6 +26,16 @@ namespace ElvoNo {
             Current = ThemePalette.FromValues(storage.LoadThemeValues());
         }
 
+        /// <summary>
+        /// Removes every child and disposes it, so a rebuilt view releases the handles of the old one.
+        /// </summary>
+        public static void ClearControls(Control parent) {
+            Control[] old = new Control[parent.Controls.Count];
+            parent.Controls.CopyTo(old, 0);
+            parent.Controls.Clear();
+            foreach (Control control in old) control.Dispose();
+        }
+
         public static Button Button(string text, int width) {
             return new Button {
                 Text = text, Width = width, Height = 34, FlatStyle = FlatStyle.Flat,

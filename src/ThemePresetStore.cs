@@ -118,7 +118,10 @@ namespace ElvoNo
             var trimmed = ValidateName(name);
             if (NameExists(trimmed, null)) throw new ThemePresetException(L.T("Ein Preset mit diesem Namen existiert bereits.", "A preset with this name already exists."));
             var preset = new ThemePreset { Id = NewId(), Name = trimmed, Palette = CorrectedClone(palette), IsBuiltIn = false };
-            _userPresets.Add(preset); ActivePresetId = preset.Id; Save(); return preset;
+            // As in Import, a failed save takes the new preset back out.
+            var previousActive = ActivePresetId; _userPresets.Add(preset); ActivePresetId = preset.Id;
+            try { Save(); } catch { _userPresets.Remove(preset); ActivePresetId = previousActive; throw; }
+            return preset;
         }
 
         public void Update(string id, ThemePalette palette)
@@ -173,7 +176,10 @@ namespace ElvoNo
                 // A new id is always assigned so an import cannot collide with or overwrite an
                 // existing preset.
                 imported.Id = NewId(); imported.Name = UniqueImportName(imported.Name); imported.IsBuiltIn = false;
-                _userPresets.Add(imported); ActivePresetId = imported.Id; Save(); return imported;
+                // A failed save takes the import back out, so a retry does not add a duplicate.
+                var previousActive = ActivePresetId; _userPresets.Add(imported); ActivePresetId = imported.Id;
+                try { Save(); } catch { _userPresets.Remove(imported); ActivePresetId = previousActive; throw; }
+                return imported;
             }
             catch (ThemePresetException) { throw; }
             catch (Exception ex) { if (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is ArgumentException) throw new ThemePresetException(L.T("Das Preset konnte nicht importiert werden: ", "The preset could not be imported: ") + ex.Message); throw; }
@@ -210,9 +216,10 @@ namespace ElvoNo
         private bool NameExists(string name, string exceptId) { return All().Any(p => !string.Equals(p.Id, exceptId, StringComparison.OrdinalIgnoreCase) && string.Equals(p.Name, name, StringComparison.CurrentCultureIgnoreCase)); }
         /// <summary>
         /// Tries "X", "X (Import)", then "X (Import 2)" up to "X (Import 999)", then a random
-        /// six-hex suffix; the result can exceed the 50-character limit ValidateName enforces.
+        /// six-hex suffix; X is shortened so that the result keeps the 50-character limit
+        /// ValidateName enforces.
         /// </summary>
-        private string UniqueImportName(string source) { if (!NameExists(source, null)) return source; var suffix = source + L.T(" (Import)", " (Import)"); if (!NameExists(suffix, null)) return suffix; for (int i = 2; i < 1000; i++) { var candidate = source + " (Import " + i + ")"; if (!NameExists(candidate, null)) return candidate; } return source + " " + Guid.NewGuid().ToString("N").Substring(0, 6); }
+        private string UniqueImportName(string source) { if (!NameExists(source, null)) return source; Func<string, string> fit = end => source.Substring(0, Math.Min(source.Length, 50 - end.Length)).TrimEnd() + end; var suffix = fit(L.T(" (Import)", " (Import)")); if (!NameExists(suffix, null)) return suffix; for (int i = 2; i < 1000; i++) { var candidate = fit(" (Import " + i + ")"); if (!NameExists(candidate, null)) return candidate; } return fit(" " + Guid.NewGuid().ToString("N").Substring(0, 6)); }
         /// <summary>
         /// Length is counted after trimming, so "  abc  " is accepted as "abc".
         /// </summary>

@@ -140,6 +140,16 @@ namespace ElvoNo.Tests
             Assert.Equal(builtIns + 1, reloaded.All().Count);
             Assert.Throws<ThemePresetException>(() => reloaded.Delete(ThemePresetStore.StandardId));
             Assert.Throws<ThemePresetException>(() => reloaded.Rename(ThemePresetStore.StandardId, "x"));
+
+            // A 50-character name imported twice keeps the limit, and the file still loads.
+            var longName = reloaded.Create(new string('L', 50), red);
+            reloaded.Export(longName.Id, exported);
+            Assert.Equal(new string('L', 41) + " (Import)", reloaded.Import(exported).Name);
+            Assert.Equal(new string('L', 39) + " (Import 2)", reloaded.Import(exported).Name);
+            var again = new ThemePresetStore(Path.Combine(dir, "theme-presets.json"));
+            again.Load(null);
+            Assert.Null(again.LoadWarning);
+            Assert.Equal(builtIns + 4, again.All().Count);
         }
 
         [Fact]
