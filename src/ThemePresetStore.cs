@@ -118,10 +118,7 @@ namespace ElvoNo
             var trimmed = ValidateName(name);
             if (NameExists(trimmed, null)) throw new ThemePresetException(L.T("Ein Preset mit diesem Namen existiert bereits.", "A preset with this name already exists."));
             var preset = new ThemePreset { Id = NewId(), Name = trimmed, Palette = CorrectedClone(palette), IsBuiltIn = false };
-            // As in Import, a failed save takes the new preset back out.
-            var previousActive = ActivePresetId; _userPresets.Add(preset); ActivePresetId = preset.Id;
-            try { Save(); } catch { _userPresets.Remove(preset); ActivePresetId = previousActive; throw; }
-            return preset;
+            AddActiveAndSave(preset); return preset;
         }
 
         public void Update(string id, ThemePalette palette)
@@ -176,10 +173,7 @@ namespace ElvoNo
                 // A new id is always assigned so an import cannot collide with or overwrite an
                 // existing preset.
                 imported.Id = NewId(); imported.Name = UniqueImportName(imported.Name); imported.IsBuiltIn = false;
-                // A failed save takes the import back out, so a retry does not add a duplicate.
-                var previousActive = ActivePresetId; _userPresets.Add(imported); ActivePresetId = imported.Id;
-                try { Save(); } catch { _userPresets.Remove(imported); ActivePresetId = previousActive; throw; }
-                return imported;
+                AddActiveAndSave(imported); return imported;
             }
             catch (ThemePresetException) { throw; }
             catch (Exception ex) { if (ex is IOException || ex is UnauthorizedAccessException || ex is InvalidOperationException || ex is ArgumentException) throw new ThemePresetException(L.T("Das Preset konnte nicht importiert werden: ", "The preset could not be imported: ") + ex.Message); throw; }
@@ -191,6 +185,16 @@ namespace ElvoNo
             LoadWarning = null;
             var root = new Dictionary<string, object> { { "format", "allador-theme-presets" }, { "version", 1 }, { "active_preset_id", ActivePresetId ?? string.Empty }, { "presets", _userPresets.Select(PresetObject).ToArray() } };
             AtomicWrite(_path, _serializer.Serialize(root));
+        }
+
+        /// <summary>
+        /// Adds the preset as the active one and saves; a failed save takes it back out, so a
+        /// retry does not add a duplicate.
+        /// </summary>
+        private void AddActiveAndSave(ThemePreset preset)
+        {
+            var previousActive = ActivePresetId; _userPresets.Add(preset); ActivePresetId = preset.Id;
+            try { Save(); } catch { _userPresets.Remove(preset); ActivePresetId = previousActive; throw; }
         }
 
         private ThemePreset ParsePreset(Dictionary<string, object> source, bool builtIn)
