@@ -70,14 +70,14 @@ namespace ElvoNo
     if(String.Equals(parsed.Host,"music.apple.com",StringComparison.OrdinalIgnoreCase) ||
        String.Equals(parsed.Host,"geo.music.apple.com",StringComparison.OrdinalIgnoreCase))
     {
-     int album=Array.FindIndex(parts,delegate(string part){return String.Equals(part,"album",StringComparison.OrdinalIgnoreCase);});
+     int albumIndex=Array.FindIndex(parts,delegate(string part){return String.Equals(part,"album",StringComparison.OrdinalIgnoreCase);});
      // The numeric album ID is taken from the last path segment, not from the segment after
      // "album".
      string id=parts.Length==0 ? null : parts[parts.Length-1];
      // An "i=" query parameter marks a song inside an album page, and such links are refused as
      // track links.
-     bool songId=Regex.IsMatch(parsed.Query,@"(?:^\?|&)i=",RegexOptions.IgnoreCase);
-     if(album>=0 && !songId && !String.IsNullOrWhiteSpace(id) && Regex.IsMatch(id,"^[0-9]+$"))
+     bool hasSongId=Regex.IsMatch(parsed.Query,@"(?:^\?|&)i=",RegexOptions.IgnoreCase);
+     if(albumIndex>=0 && !hasSongId && !String.IsNullOrWhiteSpace(id) && Regex.IsMatch(id,"^[0-9]+$"))
      {
       // The original link is kept as the query, while the cache key uses only the numeric ID. Two
       // links to the same album therefore share one cache entry.
@@ -224,10 +224,10 @@ namespace ElvoNo
     // http(s) or that contain user info are dropped.
     if(url!=null){answer.Links[pair.Key]=url;}
    }
-   string album=ValidUrl(GetString(result,"url"));
+   string websiteUrl=ValidUrl(GetString(result,"url"));
    // This key is written after the platform links, so it overwrites a platform also named
    // "musiclink".
-   if(album!=null){answer.Links["musiclink"]=MusicLinkUrls.CanonicalizeWebsiteLink(album);}
+   if(websiteUrl!=null){answer.Links["musiclink"]=MusicLinkUrls.CanonicalizeWebsiteLink(websiteUrl);}
    string resultSpotify;
    // The Spotify ID is taken from the returned link, so UPC and Apple lookups also get one when
    // Spotify is listed.

@@ -342,11 +342,11 @@ namespace ElvoNo {
                     result.Links[entry.Key] = string.Equals(entry.Key, "musiclink", StringComparison.OrdinalIgnoreCase) ? MusicLinkUrls.CanonicalizeWebsiteLink(linkText) : linkText;
             }
             if (result.Links.Count == 0) throw new MusicLinkProtocolException(L.T("MusicLink hat keine gültigen Plattform-Links geliefert.", "MusicLink did not return any valid platform links."));
-            string caseUrl = GetString(track, "url");
-            Uri caseUri;
+            string websiteUrl = GetString(track, "url");
+            Uri websiteUri;
             // A valid top-level "url" overrides any "musiclink" platform entry, and both are
             // canonicalized to the primary host.
-            if (!string.IsNullOrWhiteSpace(caseUrl) && Uri.TryCreate(caseUrl, UriKind.Absolute, out caseUri) && (caseUri.Scheme == Uri.UriSchemeHttps || caseUri.Scheme == Uri.UriSchemeHttp)) result.Links["musiclink"] = MusicLinkUrls.CanonicalizeWebsiteLink(caseUrl);
+            if (!string.IsNullOrWhiteSpace(websiteUrl) && Uri.TryCreate(websiteUrl, UriKind.Absolute, out websiteUri) && (websiteUri.Scheme == Uri.UriSchemeHttps || websiteUri.Scheme == Uri.UriSchemeHttp)) result.Links["musiclink"] = MusicLinkUrls.CanonicalizeWebsiteLink(websiteUrl);
             return result;
         }
 

@@ -37,10 +37,10 @@ namespace ElvoNo
             }
         }
 
-        public string SelectedSpotifyId { get; private set; }
+        public string SelectedCacheKey { get; private set; }
         public string SelectedAlbumKey
         {
-            get { return SelectedSpotifyId; }
+            get { return SelectedCacheKey; }
         }
 
         public string[] SelectedCacheKeys { get; private set; }
@@ -510,13 +510,13 @@ namespace ElvoNo
         /// </summary>
         private void Choose(HistoryAction action)
         {
-            string spotifyId = SelectedId();
-            if (string.IsNullOrWhiteSpace(spotifyId))
+            string key = SelectedId();
+            if (string.IsNullOrWhiteSpace(key))
                 return;
 
-            // SelectedSpotifyId holds the cache key of either kind. For albums it is exposed again
+            // SelectedCacheKey holds the cache key of either kind. For albums it is exposed again
             // through SelectedAlbumKey.
-            SelectedSpotifyId = spotifyId;
+            SelectedCacheKey = key;
             SelectedAction = action;
             DialogResult = DialogResult.OK;
             Close();
@@ -542,14 +542,14 @@ namespace ElvoNo
 
         private void DeleteSelected()
         {
-            string spotifyId = SelectedId();
-            if (string.IsNullOrWhiteSpace(spotifyId))
+            string key = SelectedId();
+            if (string.IsNullOrWhiteSpace(key))
                 return;
 
             if (IsAlbum)
             {
                 AlbumResult backup;
-                if (!_albumCache.TryGetValue(spotifyId, out backup))
+                if (!_albumCache.TryGetValue(key, out backup))
                     return;
 
                 if (MessageBox.Show(this,
@@ -562,18 +562,18 @@ namespace ElvoNo
                     return;
                 }
 
-                _albumCache.Remove(spotifyId);
+                _albumCache.Remove(key);
                 try
                 {
                     _albumStore.Save(_albumCache);
-                    _checkedKeys.Remove(spotifyId);
+                    _checkedKeys.Remove(key);
                     Populate();
                 }
                 catch (Exception ex)
                 {
                     // Restores the removed album after a failed save. The checked set was not
                     // touched before the save, so it needs no rollback here.
-                    _albumCache[spotifyId] = backup;
+                    _albumCache[key] = backup;
                     MessageBox.Show(this, ex.Message, Text,
                         MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
@@ -581,7 +581,7 @@ namespace ElvoNo
             }
 
             TrackResult oldTrack;
-            if (!_cache.TryGetValue(spotifyId, out oldTrack))
+            if (!_cache.TryGetValue(key, out oldTrack))
                 return;
 
             if (MessageBox.Show(this,
@@ -594,12 +594,12 @@ namespace ElvoNo
                 return;
             }
 
-            bool wasChecked = _checkedKeys.Contains(spotifyId);
+            bool wasChecked = _checkedKeys.Contains(key);
 
             // The key is removed from both the cache and the checked set before saving. If the
             // save throws, both are put back, so the list and the checks match what is on disk.
-            _cache.Remove(spotifyId);
-            _checkedKeys.Remove(spotifyId);
+            _cache.Remove(key);
+            _checkedKeys.Remove(key);
             try
             {
                 _storage.SaveCache(_cache);
@@ -607,9 +607,9 @@ namespace ElvoNo
             }
             catch (Exception ex)
             {
-                _cache[spotifyId] = oldTrack;
+                _cache[key] = oldTrack;
                 if (wasChecked)
-                    _checkedKeys.Add(spotifyId);
+                    _checkedKeys.Add(key);
                 MessageBox.Show(this, L.T("Der Eintrag konnte nicht gelöscht werden: ",
                     "The entry could not be deleted: ") + ex.Message, Text,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);

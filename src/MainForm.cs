@@ -342,23 +342,23 @@ namespace ElvoNo
                 RefreshCheckedHistory(history.SelectedCacheKeys);
                 return;
             }
-            var spotifyId = history.SelectedSpotifyId;
-            if (string.IsNullOrWhiteSpace(spotifyId)) return;
+            var key = history.SelectedCacheKey;
+            if (string.IsNullOrWhiteSpace(key)) return;
             TrackResult cached;
             // A key that vanished from the cache while the form was open is silently ignored.
-            if (!_cache.TryGetValue(spotifyId, out cached) || cached == null) return;
+            if (!_cache.TryGetValue(key, out cached) || cached == null) return;
             _input.Text = cached.Links != null && cached.Links.TryGetValue("spotify", out var spotifyUrl)
                 ? spotifyUrl
-                : (!string.IsNullOrWhiteSpace(cached.Isrc) ? cached.Isrc : spotifyId);
+                : (!string.IsNullOrWhiteSpace(cached.Isrc) ? cached.Isrc : key);
             if (history.SelectedAction == HistoryAction.RefreshFromApi)
             {
                 // Search sets the status and shows the refreshed result itself.
-                await Search(true, spotifyId);
+                await Search(true, key);
                 TrackResult latest;
                 // If the cache still holds the very same object after the refresh, the refresh was
                 // declined, failed or could not be saved, so the cached result is shown again to
                 // keep the panel consistent.
-                if (_cache.TryGetValue(spotifyId, out latest) && ReferenceEquals(latest, cached))
+                if (_cache.TryGetValue(key, out latest) && ReferenceEquals(latest, cached))
                 {
                     _currentSpotifyId = MusicLinkResponseParser.SpotifyIdFromResult(cached);
                     ShowResult(cached);
@@ -367,7 +367,7 @@ namespace ElvoNo
             }
             _currentSpotifyId = MusicLinkResponseParser.SpotifyIdFromResult(cached);
             ShowResult(cached);
-            RememberLastSearch(spotifyId);
+            RememberLastSearch(key);
             SetStatus(L.T("Track aus dem Verlauf geladen – keine API-Anfrage verwendet.", "Track loaded from history – no API request used."), false);
         }
 

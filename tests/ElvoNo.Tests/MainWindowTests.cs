@@ -181,7 +181,7 @@ namespace ElvoNo.Tests
                 Assert.Equal(new[] { "1111111111111111111111" }, list.CheckedItems.Cast<ListViewItem>().Select(row => (string)row.Tag).ToArray());
                 list.Items.Cast<ListViewItem>().First(row => (string)row.Tag == "2222222222222222222222").Selected = true;
                 Ui.Button(history, "AUS CACHE LADEN").PerformClick();
-                Assert.Equal("2222222222222222222222", history.SelectedSpotifyId);
+                Assert.Equal("2222222222222222222222", history.SelectedCacheKey);
                 Assert.Equal(HistoryAction.LoadFromCache, history.SelectedAction);
                 Assert.Equal(DialogResult.OK, history.DialogResult);
             }
