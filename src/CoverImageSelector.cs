@@ -33,7 +33,7 @@ namespace ElvoNo
   [ScriptIgnore]
   public long PixelCount
   {
-   get { return (long)Width*(long)Height; }
+   get { return (long)Width*Height; }
   }
 
   public override string ToString()
@@ -144,8 +144,8 @@ namespace ElvoNo
    bool spotifyCandidate=IsHttpUrl(spotifyUrl) && spotifySize.IsValid;
    if(musicLinkCandidate && spotifyCandidate)
    {
-    long musicLinkPixels=(long)musicLinkSize.Width*(long)musicLinkSize.Height;
-    long spotifyPixels=(long)spotifySize.Width*(long)spotifySize.Height;
+    long musicLinkPixels=(long)musicLinkSize.Width*musicLinkSize.Height;
+    long spotifyPixels=(long)spotifySize.Width*spotifySize.Height;
     // On equal pixel counts the MusicLink URL wins.
     if(musicLinkPixels<spotifyPixels)
     {

@@ -77,7 +77,7 @@ namespace ElvoNo
             for(int offset=0; offset<_links.Count && !_cancel.IsCancellationRequested; offset+=4)
             {
                 var tasks=new List<Task>();
-                for(int index=offset; index<Math.Min(offset+4,_links.Count); index++) { int captured=index; tasks.Add(CheckOne(captured)); }
+                for(int index=offset; index<Math.Min(offset+4,_links.Count); index++) tasks.Add(CheckOne(index));
                 await Task.WhenAll(tasks);
             }
             // The final summary is skipped after cancellation, so a partial count is not reported
