@@ -151,7 +151,7 @@ namespace ElvoNo
                 string.Equals(args[0], "--workflow-smoke-test", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(args[0], "--workflow-preview", StringComparison.OrdinalIgnoreCase)))
             {
-                // Track self-tests: return codes 10 to 46 identify the failing step, and the
+                // Track self-tests: return codes 10 to 47 identify the failing step, and the
                 // preview variant saves screenshots.
                 bool preview = string.Equals(args[0], "--workflow-preview", StringComparison.OrdinalIgnoreCase);
                 string directory = Path.GetFullPath(Path.Combine(

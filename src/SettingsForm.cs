@@ -30,8 +30,8 @@ namespace ElvoNo
         private string _selectedPresetId;
         private bool _presetDirty;
         private bool _themeDirty;
-        private readonly System.Collections.Generic.Dictionary<string, Button> _colorButtons =
-            new System.Collections.Generic.Dictionary<string, Button>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, Button> _colorButtons =
+            new Dictionary<string, Button>(StringComparer.OrdinalIgnoreCase);
 
         public string SessionApiKey { get; private set; }
         public ThemePalette SelectedTheme { get; private set; }
@@ -120,7 +120,7 @@ namespace ElvoNo
             var source = new LinkLabel { Text = L.T("API-Key auf der offiziellen MusicLink-Seite besorgen", "Get an API key from the official MusicLink website"), AutoSize = true, Location = new Point(24, 260), LinkColor = Theme.Accent, ActiveLinkColor = Theme.Text, VisitedLinkColor = Theme.Accent };
             // The URL is opened in the default handler. If that fails, the error is ignored and
             // the dialog stays usable.
-            source.Click += delegate { try { Process.Start("https://musiclink.one/dashboard"); } catch { } };
+            source.Click += delegate { try { Process.Start(MusicLinkClient.ApiKeyUrl); } catch { } };
             var account = new Label { Text = L.T("Ein gespeicherter API-Key ist für Personen mit Zugriff auf den Programmordner lesbar.", "A saved API key can be read by anyone with access to the application folder."), ForeColor = Theme.Muted, AutoSize = true, Location = new Point(24, 310) };
             var planLabel = new Label { Text = L.T("Abfrage-Tempo für Sammelaktionen (Tarif manuell auswählen)", "Pacing for batch operations (select your plan manually)"), ForeColor = Theme.Muted, AutoSize = true, Location = new Point(24, 354) };
             _apiPlan = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Location = new Point(24, 379), Size = new Size(220, 27), BackColor = Theme.PanelLight, ForeColor = Theme.Text, Font = new Font("Segoe UI", 10) };
@@ -155,7 +155,7 @@ namespace ElvoNo
             var reset = Theme.SecondaryButton(L.T("STANDARDFARBEN", "DEFAULT COLORS"), 160); reset.Location = new Point(330, 395);
             // The id must match a preset the store provides. If it finds none, ApplyPresetById
             // returns without changing anything, but the "restored" text below is still shown.
-            reset.Click += delegate { ApplyPresetById("builtin-allador-standard"); _correctionInfo.Text = L.T("Standardfarben wiederhergestellt.", "Default colors restored."); };
+            reset.Click += delegate { ApplyPresetById(ThemePresetStore.StandardId); _correctionInfo.Text = L.T("Standardfarben wiederhergestellt.", "Default colors restored."); };
             _correctionInfo = new Label { Text = L.T("Alle aktuellen Farbpaarungen erfüllen den Mindestkontrast.", "All current color pairs meet the minimum contrast."), ForeColor = Theme.Accent, Location = new Point(330, 438), Size = new Size(350, 40) };
             tab.Controls.Add(_themePreview); tab.Controls.Add(note); tab.Controls.Add(reset); tab.Controls.Add(_correctionInfo);
             // This first refresh also calls BuildPresetPreview, which does nothing until the
